@@ -3,6 +3,8 @@ using System.Linq;
 
 namespace CertTools
 {
+    public enum BimiLevel { Ok, Info, Warn, Fail }
+
     public sealed record BimiCheck(BimiLevel Level, string Text, string? Id = null);
 
     public sealed class BimiResult
@@ -27,5 +29,12 @@ namespace CertTools
 
         public void Add(BimiLevel level, string text) => Checks.Add(new BimiCheck(level, text));
         public void Add(BimiLevel level, string text, string id) => Checks.Add(new BimiCheck(level, text, id));
+    }
+
+    public sealed class BimiFixResult
+    {
+        public List<string> Applied { get; } = new();
+        public List<string> Manual { get; } = new();
+        public string Svg { get; set; } = "";
     }
 }

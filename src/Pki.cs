@@ -265,6 +265,13 @@ namespace CertTools
                             var san = new X509SubjectAlternativeNameExtension(ex.RawData, ex.Critical);
                             info.DnsNames.AddRange(san.EnumerateDnsNames());
                             info.IpAddresses.AddRange(san.EnumerateIPAddresses().Select(ip => ip.ToString()));
+                            // E-mail SANs are the rfc822Name entries ([1] IA5String) of the same
+                            // GeneralNames sequence.
+                            var names = new AsnReader(ex.RawData, AsnEncodingRules.DER).ReadSequence();
+                            var rfc822 = new Asn1Tag(TagClass.ContextSpecific, 1);
+                            while (names.HasData)
+                                if (names.PeekTag().HasSameClassAndValue(rfc822)) info.Emails.Add(names.ReadCharacterString(UniversalTagNumber.IA5String, rfc822));
+                                else names.ReadEncodedValue();
                         }
                         catch { }
                         break;
@@ -409,9 +416,9 @@ namespace CertTools
         private static Dictionary<string, string> ParseDn(string dn)
         {
             var d = new Dictionary<string, string>();
-            // The name is split on commas not preceded by a backslash, so an escaped comma inside
-            // a value stays in that value and is then unescaped.
-            foreach (var part in System.Text.RegularExpressions.Regex.Split(dn, "(?<!\\\\),"))
+            // The name is split on commas outside double quotes: .NET writes a value that holds a
+            // comma in quotes, so that value stays whole and its quotes are then taken off.
+            foreach (var part in System.Text.RegularExpressions.Regex.Split(dn, ",(?=(?:[^\"]*\"[^\"]*\")*[^\"]*$)"))
             {
                 var p = part.Trim();
                 int eq = p.IndexOf('=');
@@ -419,6 +426,7 @@ namespace CertTools
                 if (eq <= 0) continue;
                 string key = p.Substring(0, eq).Trim().ToUpperInvariant();
                 string val = p.Substring(eq + 1).Trim().Replace("\\,", ",");
+                if (val.Length > 1 && val[0] == '"' && val[^1] == '"') val = val[1..^1].Replace("\"\"", "\"");
                 string label = key switch
                 {
                     "CN" => "Nombre común (CN)", "O" => "Organización (O)", "OU" => "Unidad (OU)",
@@ -506,6 +514,7 @@ namespace CertTools
                     chain.ChainPolicy.VerificationFlags = X509VerificationFlags.AllowUnknownCertificateAuthority;
                     chain.ChainPolicy.DisableCertificateDownloads = false;
                     chain.ChainPolicy.UrlRetrievalTimeout = TimeSpan.FromSeconds(12);
+                    chain.ChainPolicy.ExtraStore.AddRange(collection);
                     chain.Build(leaf);
                     // Thumbprints already in the collection are seeded first, so that the
                     // certificates from chain building skip anything the user already supplied.
