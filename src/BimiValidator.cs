@@ -319,7 +319,7 @@ namespace CertTools
                     return FixSvgOpenTag(text, id);
                 case "title":
                 {
-                    if (Regex.IsMatch(text, @"<title\b", RegexOptions.IgnoreCase)) return (text, "");
+                    if (Regex.IsMatch(text, @"<title\b", RegexOptions.IgnoreCase) && !TitleFails(text)) return (text, "");
                     int svgIdx = text.IndexOf("<svg", StringComparison.OrdinalIgnoreCase);
                     if (svgIdx < 0) return (text, "");
                     int gt = text.IndexOf('>', svgIdx);
@@ -491,7 +491,7 @@ namespace CertTools
                     if (!Regex.IsMatch(tag, @"\sxmlns\s*=", RegexOptions.IgnoreCase)) { tag = InsertSvgAttr(tag, "xmlns=\"http://www.w3.org/2000/svg\""); r.Applied.Add("Agregado el namespace SVG."); }
                     text = text.Substring(0, iSvg) + tag + text.Substring(gt + 1);
                     gt = iSvg + tag.Length - 1;
-                    if (!Regex.IsMatch(text, @"<title\b", RegexOptions.IgnoreCase))
+                    if (!Regex.IsMatch(text, @"<title\b", RegexOptions.IgnoreCase) || TitleFails(text))
                     {
                         var brand = string.IsNullOrWhiteSpace(brandTitle) ? "Marca" : brandTitle.Trim();
                         var t = "\n  <title>" + System.Security.SecurityElement.Escape(brand) + "</title>";
@@ -509,6 +509,11 @@ namespace CertTools
 
         private static string InsertSvgAttr(string openTag, string attr)
             => openTag.Substring(0, 4) + " " + attr + openTag.Substring(4);
+
+        // A <title> that is empty or not a direct child of <svg> fails the check as a missing one
+        // does; a new one then goes first under <svg>, where Validate reads it.
+        private static bool TitleFails(string svg)
+            => Validate(svg).Checks.Any(c => c.Id == "title" && c.Level == BimiLevel.Fail);
 
         public static BimiFixResult FixAll(string input, string brandTitle)
         {

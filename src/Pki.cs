@@ -533,9 +533,13 @@ namespace CertTools
                 catch { }
             }
 
-            return modernEncryption ? ExportPfxModern(collection, leaf, pfxPassword ?? "")
-                                    : collection.Export(X509ContentType.Pfx, pfxPassword ?? "")
-                                                ?? throw new CryptographicException("No se pudo exportar el PFX.");
+            try
+            {
+                return modernEncryption ? ExportPfxModern(collection, leaf, pfxPassword ?? "")
+                                        : collection.Export(X509ContentType.Pfx, pfxPassword ?? "")
+                                                    ?? throw new CryptographicException("No se pudo exportar el PFX.");
+            }
+            finally { foreach (X509Certificate2 x in collection.Cast<X509Certificate2>()) x.Dispose(); }
         }
 
         /// <summary>
@@ -941,9 +945,9 @@ namespace CertTools
                 // Each entry stores an 8-byte creation timestamp. It is read only to move past it.
                 _ = U8(); // fecha de creación (milisegundos)
                 // Tag 1 is a private-key entry: the protected key bytes, then a chain of
-                // certificates, each preceded by a type string that is skipped. Tag 2 is a single
-                // trusted certificate with its type string. Any other tag aborts parsing, because
-                // the layout of what follows would be unknown.
+                // certificates, each preceded in version 2 by a type string that is skipped. Tag 2
+                // is a single trusted certificate, with its type string in version 2. Any other tag
+                // aborts parsing, because the layout of what follows would be unknown.
                 if (e.Tag == 1)
                 {
                     // The length is cast to int. A length whose high bit is set becomes negative
@@ -951,11 +955,11 @@ namespace CertTools
                     // file.
                     uint kl = U4(); e.KeyDer = new byte[(int)kl]; Array.Copy(data, p, e.KeyDer, 0, (int)kl); p += (int)kl;
                     uint cc = U4();
-                    for (int c = 0; c < (long)cc; c++) { Utf(); uint l = U4(); var cd = new byte[(int)l]; Array.Copy(data, p, cd, 0, (int)l); p += (int)l; e.Certs.Add(cd); }
+                    for (int c = 0; c < (long)cc; c++) { if (ver == 2) Utf(); uint l = U4(); var cd = new byte[(int)l]; Array.Copy(data, p, cd, 0, (int)l); p += (int)l; e.Certs.Add(cd); }
                 }
                 else if (e.Tag == 2)
                 {
-                    Utf(); uint l = U4(); var cd = new byte[(int)l]; Array.Copy(data, p, cd, 0, (int)l); p += (int)l; e.Certs.Add(cd);
+                    if (ver == 2) Utf(); uint l = U4(); var cd = new byte[(int)l]; Array.Copy(data, p, cd, 0, (int)l); p += (int)l; e.Certs.Add(cd);
                 }
                 else throw new CryptographicException($"Entrada de JKS desconocida (tag={e.Tag}).");
                 entries.Add(e);

@@ -102,6 +102,12 @@ public class BimiTests
         Assert.True(BimiValidator.NeedsBrand("title"));
         Assert.Equal("Mi Marca", BimiValidator.Validate(BimiValidator.FixOne(Bad, "title", "Mi Marca").svg).Title);
         Assert.Equal("Marca", BimiValidator.Validate(BimiValidator.FixOne(Bad, "title", " ").svg).Title);
+        // An empty <title>, or one nested below the root, still fails the check and gets a title of its own.
+        foreach (var svg in new[] { Good.Replace("Ejemplo", ""), Good.Replace("<title>Ejemplo</title>", "<g><title>Ejemplo</title></g>") })
+        {
+            Assert.Equal("Mi Marca", BimiValidator.Validate(BimiValidator.FixOne(svg, "title", "Mi Marca").svg).Title);
+            Assert.Equal("Mi Marca", BimiValidator.Validate(BimiValidator.Fix(svg, "Mi Marca").Svg).Title);
+        }
     }
 
     [Fact]

@@ -2,6 +2,7 @@ using System.Formats.Asn1;
 using System.Security.Cryptography;
 using System.Security.Cryptography.Pkcs;
 using System.Security.Cryptography.X509Certificates;
+using System.Text;
 using Xunit;
 
 namespace CertTools.Tests;
@@ -270,6 +271,18 @@ public class StoreTests
         using var key = RSA.Create();
         key.ImportFromPem(r.PrivateKeyPem);
         Assert.Equal(t.Leaf.GetRSAPublicKey()!.ExportSubjectPublicKeyInfo(), key.ExportSubjectPublicKeyInfo());
+
+        // The same store in version 1, whose certificates carry no type string: MAC over the password
+        // (UTF-16BE), "Mighty Aphrodite" and the body.
+        var v1 = new List<byte>(jks[..^20]);
+        byte[] type = { 0, 5, (byte)'X', (byte)'.', (byte)'5', (byte)'0', (byte)'9' };
+        for (int i = 12; i <= v1.Count - type.Length; i++)
+            if (v1.Skip(i).Take(type.Length).SequenceEqual(type)) v1.RemoveRange(i, type.Length);
+        v1[7] = 1;
+        v1.AddRange(SHA1.HashData([.. Encoding.BigEndianUnicode.GetBytes("clave"), .. "Mighty Aphrodite"u8, .. v1]));
+        var r1 = Pki.ReadJks(v1.ToArray(), "clave");
+        Assert.Equal(r.PrivateKeyPem, r1.PrivateKeyPem);
+        Assert.Equal(new[] { "Intermedia Prueba", "Raiz Prueba" }, r1.Chain.Select(c => c.CommonName));
     }
 
     [Fact]
