@@ -60,7 +60,7 @@ namespace CertTools
                 : new CertificateRequest(dn, (ECDsa)key, hash);
             // The private key is exported before the using block disposes the key at the end of
             // the method.
-            string keyPem = key is RSA r2 ? r2.ExportPkcs8PrivateKeyPem() : ((ECDsa)key).ExportPkcs8PrivateKeyPem();
+            string keyPem = key.ExportPkcs8PrivateKeyPem();
 
             if (allSans.Count > 0)
             {
@@ -149,7 +149,7 @@ namespace CertTools
             // only trimmed.
             P("C", s.Country?.ToUpperInvariant() ?? ""); P("ST", s.State); P("L", s.Locality);
             P("O", s.Organization); P("OU", s.OrganizationalUnit); P("CN", s.CommonName);
-            if (!string.IsNullOrWhiteSpace(s.Email)) P("emailAddress", s.Email);
+            P("emailAddress", s.Email);
 
             // P-256 maps to prime256v1 and P-384 maps to secp384r1 in the OpenSSL command.
             string keygen = algo == KeyAlgo.Rsa ? $"rsa:{rsaBits}"
@@ -170,7 +170,7 @@ namespace CertTools
                 });
                 san = " -addext \"subjectAltName=" + string.Join(",", parts) + "\"";
             }
-            string keyargs = algo == KeyAlgo.Rsa ? "-newkey " + keygen : "-newkey " + keygen;
+            string keyargs = "-newkey " + keygen;
             return $"openssl req -new -nodes {hashFlag} {keyargs} " +
                    $"-keyout privada.key -out solicitud.csr " +
                    $"-subj \"{subj}\"{san}";
@@ -418,7 +418,7 @@ namespace CertTools
             var d = new Dictionary<string, string>();
             // The name is split on commas outside double quotes: .NET writes a value that holds a
             // comma in quotes, so that value stays whole and its quotes are then taken off.
-            foreach (var part in System.Text.RegularExpressions.Regex.Split(dn, ",(?=(?:[^\"]*\"[^\"]*\")*[^\"]*$)"))
+            foreach (var part in Regex.Split(dn, ",(?=(?:[^\"]*\"[^\"]*\")*[^\"]*$)"))
             {
                 var p = part.Trim();
                 int eq = p.IndexOf('=');
@@ -518,7 +518,7 @@ namespace CertTools
                     chain.Build(leaf);
                     // Thumbprints already in the collection are seeded first, so that the
                     // certificates from chain building skip anything the user already supplied.
-                    var seen = new HashSet<string>(collection.Cast<X509Certificate2>().Select(c => c.Thumbprint ?? ""), StringComparer.OrdinalIgnoreCase);
+                    var seen = new HashSet<string>(collection.Select(c => c.Thumbprint ?? ""), StringComparer.OrdinalIgnoreCase);
                     var ce = chain.ChainElements;
                     // Index 0 is the leaf itself, so chain elements start at 1.
                     for (int i = 1; i < ce.Count; i++)
@@ -539,7 +539,7 @@ namespace CertTools
                                         : collection.Export(X509ContentType.Pfx, pfxPassword ?? "")
                                                     ?? throw new CryptographicException("No se pudo exportar el PFX.");
             }
-            finally { foreach (X509Certificate2 x in collection.Cast<X509Certificate2>()) x.Dispose(); }
+            finally { foreach (X509Certificate2 x in collection) x.Dispose(); }
         }
 
         /// <summary>
@@ -567,7 +567,7 @@ namespace CertTools
                 Pkcs12CertBag bag = certBag.AddCertificate(new X509Certificate2(cert.RawData));
                 // Reference equality means only the leaf object passed in receives the key ID,
                 // even if the collection contains another copy with the same bytes.
-                if (ReferenceEquals(cert, leaf)) ((Pkcs12SafeBag)bag).Attributes.Add(keyId);
+                if (ReferenceEquals(cert, leaf)) bag.Attributes.Add(keyId);
             }
 
             // La llave privada se copia a un objeto propio pasando por un PKCS#8 cifrado temporal.
@@ -601,8 +601,8 @@ namespace CertTools
                 var keyBag = new Pkcs12SafeContents();
                 // The key is shrouded with the full parameters here, so its outer safe contents
                 // can be left unencrypted.
-                Pkcs12ShroudedKeyBag? kb = keyBag.AddShroudedKey(key, password, stdParams);
-                ((Pkcs12SafeBag)kb).Attributes.Add(keyId);
+                Pkcs12ShroudedKeyBag kb = keyBag.AddShroudedKey(key, password, stdParams);
+                kb.Attributes.Add(keyId);
 
                 var b = new Pkcs12Builder();
                 b.AddSafeContentsEncrypted(certBag, password, stdParams);
@@ -633,7 +633,7 @@ namespace CertTools
             col.Import(pfxData, password ?? "", X509KeyStorageFlags.Exportable);
             if (col.Count == 0) throw new CryptographicException("El PFX no contiene certificados.");
 
-            var all = col.Cast<X509Certificate2>().ToList();
+            var all = col.ToList();
             try
             {
                 // The leaf is the first certificate that has a private key. If none has one, the
@@ -790,7 +790,7 @@ namespace CertTools
             {
                 return col.Export(X509ContentType.Pkcs7) ?? throw new CryptographicException("No se pudo exportar el PKCS#7.");
             }
-            finally { foreach (X509Certificate2 x in col.Cast<X509Certificate2>()) x.Dispose(); }
+            finally { foreach (X509Certificate2 x in col) x.Dispose(); }
         }
 
         /// <summary>Escribe un JKS con la llave privada y la cadena (formato Sun/JKS, vía BouncyCastle).</summary>
@@ -981,7 +981,7 @@ namespace CertTools
                 sha.TransformFinalBlock(data, 0, data.Length - 20);
                 // The comparison runs in fixed time, so how long the check takes does not depend
                 // on how many leading bytes match.
-                macOk = CryptographicOperations.FixedTimeEquals(sha.Hash!, data.AsSpan(data.Length - 20, 20).ToArray());
+                macOk = CryptographicOperations.FixedTimeEquals(sha.Hash!, data.AsSpan(data.Length - 20, 20));
             }
             return (entries, macOk);
         }
@@ -1029,7 +1029,7 @@ namespace CertTools
             using var v = SHA1.Create();
             v.TransformBlock(pwb, 0, pwb.Length, null, 0);
             v.TransformFinalBlock(res, 0, res.Length);
-            if (!CryptographicOperations.FixedTimeEquals(v.Hash!, octet.AsSpan(20 + total, 20).ToArray()))
+            if (!CryptographicOperations.FixedTimeEquals(v.Hash!, octet.AsSpan(20 + total, 20)))
                 return null; // llave no recuperable con esta contraseña
 
             return res;
