@@ -316,19 +316,19 @@ namespace CertTools
             mergedDuplicate = false;
             // CertificationRequestInfo keeps its attributes in a [0] IMPLICIT SET, so the same
             // context-specific tag is used both to read them and to write them back.
-            var ns = new Asn1Tag(TagClass.ContextSpecific, 0, isConstructed: true);
+            var attrsTag = new Asn1Tag(TagClass.ContextSpecific, 0, isConstructed: true);
             // CertificationRequest ::= SEQUENCE { CertificationRequestInfo, signatureAlgorithm, signature }
             var top = new AsnReader(der, AsnEncodingRules.DER)
                           .ReadSequence();
             // The version, subject and public key are taken as raw encoded values and written back
             // byte for byte. Only the attribute set is rebuilt.
             var cri = top.ReadSequence();
-            var keep = top.ReadEncodedValue();   // signatureAlgorithm (bytes originales, intactos)
+            var sigAlg = top.ReadEncodedValue();   // signatureAlgorithm (bytes originales, intactos)
             var sig  = top.ReadEncodedValue();   // signature (bytes originales, intactos)
             ReadOnlyMemory<byte> ver  = cri.ReadEncodedValue();
             ReadOnlyMemory<byte> subj = cri.ReadEncodedValue();
             ReadOnlyMemory<byte> spki = cri.ReadEncodedValue();
-            var attrs = cri.ReadSetOf(ns);
+            var attrs = cri.ReadSetOf(attrsTag);
 
             var keepAttrs = new List<byte[]>();   // atributos tal cual venían, en su orden original
             var exts = new List<byte[]>();
@@ -369,7 +369,7 @@ namespace CertTools
                     w.WriteEncodedValue(ver.Span);
                     w.WriteEncodedValue(subj.Span);
                     w.WriteEncodedValue(spki.Span);
-                    using (w.PushSetOf(ns))
+                    using (w.PushSetOf(attrsTag))
                     {
                         foreach (var a in keepAttrs) w.WriteEncodedValue(a);
                         // A single extensionRequest attribute is emitted after the kept
@@ -391,7 +391,7 @@ namespace CertTools
                 // computed over the original CertificationRequestInfo, so after regrouping they
                 // are not expected to verify, and the caller loads the result with signature
                 // validation skipped.
-                w.WriteEncodedValue(keep.Span);
+                w.WriteEncodedValue(sigAlg.Span);
                 w.WriteEncodedValue(sig.Span);
             }
             // This is encoded under DER, so the writer sorts the SET OF contents when it encodes,
