@@ -398,8 +398,7 @@ namespace CertTools
             if (id == "forbidden:style")
             {
                 int a1 = InlineStyleAttributes(root);
-                bool left;
-                int a2 = InlineStyleElements(root, out left);
+                int a2 = InlineStyleElements(root, out bool left);
                 if (a2 > 0 || a1 > 0) change = left ? "CSS pasado a atributos (quedó CSS complejo)" : "CSS de <style> pasado a atributos";
             }
             else if (id == "forbidden:a")
@@ -545,8 +544,7 @@ namespace CertTools
             int inlinedAttr = InlineStyleAttributes(root);
             if (inlinedAttr > 0) r.Applied.Add($"Convertido style=\"…\" a atributos en {inlinedAttr} elemento(s).");
 
-            bool styleLeft;
-            int inlinedStyle = InlineStyleElements(root, out styleLeft);
+            int inlinedStyle = InlineStyleElements(root, out bool styleLeft);
             if (inlinedStyle > 0) r.Applied.Add($"CSS de <style> pasado a atributos inline ({inlinedStyle} regla(s))." + (styleLeft ? " (quedó CSS complejo sin inline-ar)." : ""));
 
             var anchors = root.Descendants().Where(e => e.Name.LocalName.Equals("a", StringComparison.OrdinalIgnoreCase)).ToList();
@@ -623,9 +621,9 @@ namespace CertTools
             {
                 var st = el.Attribute("style");
                 if (st == null) continue;
-                foreach (var tuple in ParseDecls(st.Value))
+                foreach (var (prop, val) in ParseDecls(st.Value))
                 {
-                    el.SetAttributeValue(tuple.Item1, tuple.Item2);
+                    el.SetAttributeValue(prop, val);
                 }
                 st.Remove();
                 cnt++;
@@ -654,10 +652,8 @@ namespace CertTools
                         if (pred == null) { allMatched = false; continue; }
                         foreach (var el in allEls.Where(pred))
                         {
-                            foreach (var tuple in decls)
+                            foreach (var (prop, val) in decls)
                             {
-                                var prop = tuple.Item1;
-                                var val = tuple.Item2;
                                 if (el.Attribute(prop) == null) el.SetAttributeValue(prop, val);
                             }
                         }
@@ -732,8 +728,8 @@ namespace CertTools
             if (Math.Abs(w - h) < 0.01) return false;
 
             double side = Math.Max(w, h);
-            double off = (side - w) / 2.0, offY = (side - h) / 2.0;
-            root.SetAttributeValue("viewBox", $"{F(minX - off)} {F(minY - offY)} {F(side)} {F(side)}");
+            double offX = (side - w) / 2.0, offY = (side - h) / 2.0;
+            root.SetAttributeValue("viewBox", $"{F(minX - offX)} {F(minY - offY)} {F(side)} {F(side)}");
             if (root.Attribute("width") != null) root.SetAttributeValue("width", F(side));
             if (root.Attribute("height") != null) root.SetAttributeValue("height", F(side));
             info = F(side) + "×" + F(side);
